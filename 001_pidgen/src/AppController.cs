@@ -1,0 +1,103 @@
+using System.Reflection;
+using System.Runtime.Loader;
+using Autodesk.AutoCAD.ApplicationServices.Core;
+using Autodesk.AutoCAD.Runtime;
+using AcadApp = Autodesk.AutoCAD.ApplicationServices.Core.Application;
+
+namespace pidgen;
+
+public class App : IExtensionApplication
+{
+    public void Initialize()
+    {
+        ApiHost.Start();
+        AcadApp.DocumentManager.MdiActiveDocument?.Editor.WriteMessage($"\npidgen loaded. AI tools can connect (pipe {ApiHost.PipeName}).");
+    }
+
+    public void Terminate() => ApiHost.Stop();
+}
+
+/// <summary>
+/// Commands are thin wrappers: the real implementation (pidgen.core) is loaded fresh each time, so rebuilding the
+/// core DLL takes effect without restarting AutoCAD.
+/// </summary>
+public class Commands
+{
+    [CommandMethod("PIDINFO")]
+    public void PidInfo() => Run("InfoCommand");
+
+    /// <summary>
+    /// The Session flag runs this command in application context, which creating or switching
+    /// drawings requires.
+    /// </summary>
+    [CommandMethod("PIDNEWDWG", CommandFlags.Session)]
+    public void PidNewDwg() => Run("NewDrawingCommand");
+
+    [CommandMethod("PIDGEN")]
+    public void Pidgen() => Run("DrawCommand");
+
+    [CommandMethod("PIDCLEAR")]
+    public void PidClear() => Run("ClearCommand");
+
+    private static void Run(string typeName)
+    {
+        var ed = AcadApp.DocumentManager.MdiActiveDocument?.Editor;
+
+        try
+        {
+            var asm = CoreLoader.Load();
+            var type = asm.GetType("pidgen." + typeName, true);
+            // The target type must expose a public static parameterless Run method, since it is
+            // invoked with a null instance and no arguments.
+            type!.GetMethod("Run")!.Invoke(null, null);
+        }
+        catch (TargetInvocationException tie)
+        {
+            // Printing the inner exception shows the core library's own error rather than the
+            // reflection wrapper.
+            ed?.WriteMessage($"\npidgen error: {tie.InnerException}");
+        }
+        catch (Exception ex)
+        {
+            ed?.WriteMessage($"\npidgen error: {ex}");
+        }
+    }
+}
+
+/// <summary>Loads pidgen.core.dll from a stream into a new AssemblyLoadContext on every call, so the file isn't locked and a rebuilt DLL is picked up.</summary>
+internal static class CoreLoader
+{
+    public static Assembly Load()
+    {
+        string dir = Path.GetDirectoryName(typeof(CoreLoader).Assembly.Location)!;
+        // The tick count gives each context a distinct name, so every load gets a fresh context.
+        string ctxName = "pidgen.core." + DateTime.Now.Ticks;
+
+        // Non-collectible contexts are never unloaded, so each load keeps another copy of the core
+        // assembly in memory for the rest of the session.
+        var ctx = new AssemblyLoadContext(ctxName, isCollectible: false);
+
+        using var fs = File.OpenRead(Path.Combine(dir, "pidgen.core.dll"));
+
+        // Loading from a stream leaves no handle on the DLL file, so it can be rebuilt while
+        // AutoCAD runs.
+        return ctx.LoadFromStream(fs);
+    }
+
+    public static string Handle(string op, string args)
+    {
+        try
+        {
+            var asm = Load();
+            var type = asm.GetType("pidgen.Api", true);
+
+            return (string)type!.GetMethod("Handle")!.Invoke(null, new object[] { op, args })!;
+        }
+        catch (TargetInvocationException tie)
+        {
+            // Unwrapping lets callers report the core library's own exception message instead of
+            // the reflection wrapper's.
+            throw tie.InnerException ?? tie;
+        }
+    }
+}
