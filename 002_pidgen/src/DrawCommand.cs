@@ -35,7 +35,7 @@ namespace pidgen
                     string file = string.IsNullOrWhiteSpace(psr.StringResult)
                                   ? DefaultLayout : psr.StringResult.Trim().Trim('"');
                     Layout layout = Layout.Load(file);
-                    log.Info("Drawing " + (layout.Name ?? Path.GetFileName(file)) + " into " + doc.Name, force: true);
+                    log.Info("Drawing " + (layout.Name ?? Path.GetFileName(file)) + " into " + doc.Name, echo: true);
 
                     DataLinksManager dlm = PlantApplication.ProjectPart("PnId")?.DataLinksManager;
                     // A drawing id of -1 means the drawing is not registered in the project's P&ID
@@ -67,7 +67,7 @@ namespace pidgen
                     // command is still active.
                     doc.SendStringToExecute("_.ZOOM _E ", true, false, false);
                     log.Info("PIDGEN done: " + drawer.Rows.Count + " objects, " + log.Errors +
-                             " errors. Details in " + log.FilePath, force: true);
+                             " errors. Details in " + log.FilePath, echo: true);
                 }
                 catch (System.Exception e) { log.Error("PIDGEN failed", e); }
             }

@@ -1,6 +1,4 @@
 using Autodesk.AutoCAD.ApplicationServices;
-using System.IO.Pipes;
-using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using Xunit;
@@ -40,25 +38,14 @@ public static class TestHost
         return Output.ToString()[before..];
     }
 
-    /// <summary>One request through the plug-in's pipe, as a client sends it; returns the reply {ok, result|error}.</summary>
-    public static JsonNode Call(string op, object? args = null)
-    {
-        using var pipe = new NamedPipeClientStream(".", "pidgen-" + Environment.UserName, PipeDirection.InOut, PipeOptions.CurrentUserOnly);
-        pipe.Connect(10000);
-        var writer = new StreamWriter(pipe, new UTF8Encoding(false)) { AutoFlush = true };
-        writer.WriteLine(JsonSerializer.Serialize(new { op, args = args ?? new { } }));
-        return JsonNode.Parse(new StreamReader(pipe, new UTF8Encoding(false)).ReadLine()!)!;
-    }
+    /// <summary>A pipe operation as ApiHost runs it: on the host's main thread, through the core's Api.Handle.</summary>
+    public static JsonNode Call(string op, object? args = null) =>
+        JsonNode.Parse(HostLoop.Invoke(() => Api.Handle(op, JsonSerializer.Serialize(args ?? new { }))))!;
 
-    public static string Root
-    {
-        get
-        {
-            var dir = new DirectoryInfo(AppContext.BaseDirectory);
-            while (dir != null && !File.Exists(Path.Combine(dir.FullName, "pidgen.sln"))) dir = dir.Parent;
-            return dir?.FullName ?? throw new DirectoryNotFoundException("pidgen.sln not found above " + AppContext.BaseDirectory);
-        }
-    }
+    /// <summary>The checkout's root folder, found from this source file's path.</summary>
+    public static string Root { get; } = Path.GetFullPath(Path.Combine(Path.GetDirectoryName(SourcePath())!, "..", ".."));
+
+    private static string SourcePath([System.Runtime.CompilerServices.CallerFilePath] string path = "") => path;
 
     private static void Copy(string from, string to)
     {

@@ -15,7 +15,7 @@ public static class HostLoop
     /// <summary>The thread that runs the loop; null until it runs.</summary>
     internal static Thread? MainThread { get; private set; }
     /// <summary>True while a typed command runs (the editor is not quiescent).</summary>
-    internal static bool CommandActive { get; set; }
+    public static bool CommandActive { get; set; }
     /// <summary>Runs a typed command line (set by the host program).</summary>
     public static Action<string>? CommandRunner { get; set; }
     /// <summary>Where the editor writes (the host program's standard output by default).</summary>
