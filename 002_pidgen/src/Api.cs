@@ -136,21 +136,21 @@ public static class Api
         {
             version = Version,
             processId = Environment.ProcessId,          // the agent brings this window forward to watch the change
-            accoreconsoleProcesses = System.Diagnostics.Process.GetProcessesByName("acad").Length - 1,
+            otherPlantWindows = System.Diagnostics.Process.GetProcessesByName("acad").Length - 1,
             project = project == null ? null : new { name = project.Name, folder = project.ProjectFolderPath },
             // where the project folder lives (null with no project open)
-            where,
-            drawing = doc == null ? null : new
+            storage = where,
+            activeDrawing = doc == null ? null : new
             {
                 name = Path.GetFileName(doc.Name),
                 path = doc.Name,
                 pid = isPid,
-                layout = isPid ? "pid" : isModel ? "model" : "other",
+                kind = isPid ? "pid" : isModel ? "model" : "other",
                 // The host window title lists only files with an unsaved-changes flag, so this is how the agent
                 // learns whether a change it already made is still only in memory.
-                unsaved = doc.Database == null ? (bool?)null : Convert.ToInt32(Core.Application.GetSystemVariable("DBMOD")) != 0,
+                unsavedChanges = doc.Database == null ? (bool?)null : Convert.ToInt32(Core.Application.GetSystemVariable("DBMOD")) != 0,
                 // Set when the project lives on the connected drive: the state of the open file there.
-                vaultFile = where?.IsDesktopConnector == true ? Storage.DescribeFile(doc.Name) : null,
+                autodeskDocs = where?.IsDesktopConnector == true ? Storage.DescribeFile(doc.Name) : null,
             },
             documents = Core.Application.DocumentManager.Cast<Document>().Select(d => Path.GetFileName(d.Name)).ToList(),
             pidDrawings = pid?.GetPnPDrawingFiles().Select(d => d.Name).ToList(),

@@ -204,7 +204,7 @@ internal static class ProjectAdmin
     private static void Try(Log log, string what, Action a)
     {
         try { a(); }
-        catch (Exception ex) { log.Info($"{what} skipped: {ex.GetType().Name}: {ex.Message}", warn: true); }
+        catch (Exception ex) { log.Note($"{what} skipped: {ex.GetType().Name}: {ex.Message}"); }
     }
 
     /// <summary>
@@ -329,7 +329,7 @@ internal static class ProjectAdmin
         if (added.Count > 0)
         {
             try { db.GetStringTableReader().SaveStringTables(); }
-            catch (Exception ex) { log.Info("string tables not saved: " + ex.Message, warn: true); }
+            catch (Exception ex) { log.Note("string tables not saved: " + ex.Message); }
             // The project is saved even when the string tables could not be saved.
             db.Save();
             // Every part is reloaded so it sees the new columns.
