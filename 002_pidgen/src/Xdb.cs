@@ -117,8 +117,8 @@ static class Xdb
         var open = Autodesk.ProcessPower.PlantInstance.PlantApplication.CurrentProject;
         // Both paths are compared in full form with any trailing backslash trimmed and letter case
         // ignored, so "C:\P\" and "c:\p" count as the same folder.
-        if (open != null && string.Equals(Path.GetFullPath(open.ProjectFolderPath).TrimEnd('\\'),
-            Path.GetFullPath(projectFolder).TrimEnd('\\'), StringComparison.OrdinalIgnoreCase))
+        if (open != null && string.Equals(Path.GetFullPath(open.ProjectFolderPath).TrimEnd('\\', '/'),
+            Path.GetFullPath(projectFolder).TrimEnd('\\', '/'), StringComparison.OrdinalIgnoreCase))
             throw new ApiException("That project is open in Plant 3D. Switch to another project first (open_project); " +
                                    "Plant 3D reads XDB.edf when a project opens.");
         if (!File.Exists(sourceXdb)) throw new ApiException("File not found: " + sourceXdb);
