@@ -244,13 +244,13 @@ namespace pidgen
             if (log.Notes.Count > 0) notes.AddRange(log.Notes);
             return new
             {
-                id,
+                changesetId = id,
                 drawing = model.Drawing,
                 plan,
                 warnings = notes,
                 overlay = shown > 0 ? "Shown in Plant 3D as a temporary 3D overlay (cyan = added, red = removed, orange = changed; simplified shapes, not the real parts)."
                                     : failure,
-                overlayProcessId = ProcessId,
+                plantProcessId = ProcessId,
                 how = "Nothing has been changed yet. Show this plan to the user and call apply_changes only after they explicitly approve it."
             };
         }
@@ -308,7 +308,7 @@ namespace pidgen
             {
                 plan = stored.Plan,
                 created = built,
-                warnings = log.ErrorMessages,
+                errors = log.ErrorMessages,
                 notes = log.Notes,
                 saved = false,
                 how = log.Errors > 0

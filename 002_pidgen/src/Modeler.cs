@@ -1004,7 +1004,7 @@ internal sealed class Modeler
             }
             catch { }
             // Tags are compared without a trailing '?'.
-            if (!string.IsNullOrEmpty(t) && string.Equals(t!.TrimEnd('?'), tag, StringComparison.OrdinalIgnoreCase))
+            if (!string.IsNullOrEmpty(t) && string.Equals(t!.TrimEnd('?'), tag.TrimEnd('?'), StringComparison.OrdinalIgnoreCase))
                 list.Add(oid);
         }
         tr.Commit();

@@ -343,7 +343,7 @@ internal static class Probe
     private static object Elbows(string spec, string size)
     {
         var nd = Nd.Parse((string)size, ModelConventions.ProjectImperial());
-        spec = ModelConventions.EnsureSpecLoaded(spec);
+        spec = ModelConventions.EnsureSpecLoaded(spec, null);
         return (Autodesk.ProcessPower.PnP3dPipeRouting.ElbowPart.FindElbows(nd, spec, true) ?? Array.Empty<Autodesk.ProcessPower.PnP3dPipeRouting.ElbowPart>()).Select(e => new
         {
             angle = e.Angle, radius = e.Radius, center = Model.P(e.Center), od = e.OuterDiameter, e.Asymmetric, e.CanCutback,
@@ -378,7 +378,7 @@ internal static class Probe
     private static object SpecParts(string spec, string type, string size)
     {
         var sm = SpecManager.GetSpecManager();
-        spec = ModelConventions.EnsureSpecLoaded(spec);
+        spec = ModelConventions.EnsureSpecLoaded(spec, null);
         SpecPartReader s = string.IsNullOrEmpty(size)
             ? sm.SelectParts(spec, type)
             : sm.SelectParts(spec, type, Nd.Parse((string)size, ModelConventions.ProjectImperial()));
