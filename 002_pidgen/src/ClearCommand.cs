@@ -1,7 +1,9 @@
 using System;
 using Autodesk.AutoCAD.ApplicationServices;
+using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.EditorInput;
 using Autodesk.AutoCAD.Runtime;
+using Autodesk.ProcessPower.PnIDObjects;
 using PnP = PnP3dObjectsMgd.ProjectObject.ProjectParts;
 using MgdPath = PnP3dObjectsMgd.ProjectObject.Base.MgdPath;
 using ACE = PnP3dObjectsMgd.ProjectObject.Equipment.AbstractEquipment;
@@ -33,6 +35,32 @@ namespace pidgen
                 }
                 catch (System.Exception ex) { log.Error("PIDCLEAR failed", ex); }
             }
+        }
+
+        /// <summary>
+        /// The number of P&amp;ID objects in model space (assets, line segments, P&amp;ID annotations), the
+        /// same test zoom_extents uses; unless <paramref name="dryRun"/>, they are erased too. The caller
+        /// holds the document lock.
+        /// </summary>
+        internal static int Erase(Database db, bool dryRun)
+        {
+            var found = new List<ObjectId>();
+            using (var tr = db.TransactionManager.StartTransaction())
+            {
+                var space = (BlockTableRecord)tr.GetObject(SymbolUtilityServices.GetBlockModelSpaceId(db), OpenMode.ForRead);
+                foreach (ObjectId id in space)
+                {
+                    var obj = tr.GetObject(id, OpenMode.ForRead);
+                    if (obj is Asset || obj is LineSegment || PnIDAnnotationUtils.IsPnIDAnnotation(id)) found.Add(id);
+                }
+                // Counted first and erased after: erasing a line also takes its labels and inline
+                // items, which are then already gone when their turn comes.
+                if (!dryRun)
+                    foreach (var id in found.Where(id => !id.IsErased))
+                        tr.GetObject(id, OpenMode.ForWrite).Erase();
+                tr.Commit();
+            }
+            return found.Count;
         }
     }
 }

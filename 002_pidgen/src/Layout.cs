@@ -1,3 +1,4 @@
+using System.Text.Json;
 using System.Text.Json.Serialization;
 
 namespace pidgen;
@@ -44,4 +45,98 @@ public sealed class Update
     /// object.
     /// </summary>
     public Dictionary<string, string> GroupProps { get; set; } = new(); // whole line list: PTAGNO, PLINENO ...
+}
+
+/// <summary>
+/// What to add to a P&amp;ID: the `create` part of a change set, and (with a name) a PIDGEN layout file.
+/// Lists are never null, also when the JSON gives null for one.
+/// </summary>
+public sealed class Layout : IJsonOnDeserialized
+{
+    /// <summary>
+    /// Reads change sets, stored change sets and layout files: camelCase keys, dictionary keys as written,
+    /// comments and trailing commas allowed in hand-written files.
+    /// </summary>
+    public static JsonSerializerOptions JsonOptions { get; } = new()
+    {
+        PropertyNameCaseInsensitive = true,
+        PropertyNamingPolicy = JsonNamingPolicy.CamelCase,
+        ReadCommentHandling = JsonCommentHandling.Skip,
+        AllowTrailingCommas = true,
+    };
+
+    /// <summary>Shown by PIDGEN; null falls back to the file name.</summary>
+    public string? Name { get; set; }
+    public List<Item> Equipment { get; set; } = new();
+    public List<Item> Instruments { get; set; } = new();
+    public List<Item> Offpage { get; set; } = new();
+    public List<Line> Lines { get; set; } = new();
+    /// <summary>Valves and inline instruments; placed after the lines they sit on.</summary>
+    public List<Item> Inline { get; set; } = new();
+
+    public static Layout Load(string path)
+    {
+        if (!File.Exists(path)) throw new ApiException("Layout file not found: " + path);
+        return JsonSerializer.Deserialize<Layout>(File.ReadAllText(path), JsonOptions)
+               ?? throw new ApiException("Layout file is empty: " + path);
+    }
+
+    void IJsonOnDeserialized.OnDeserialized()
+    {
+        Equipment ??= new();
+        Instruments ??= new();
+        Offpage ??= new();
+        Lines ??= new();
+        Inline ??= new();
+    }
+}
+
+/// <summary>One symbol to add: equipment, instrument, off-page connector or inline item.</summary>
+public sealed class Item : IJsonOnDeserialized
+{
+    /// <summary>Key inside the change set; the real tag comes from Props through the tag format.</summary>
+    public string? Id { get; set; }
+    /// <summary>Symbol or off-page connector style name.</summary>
+    public string? Style { get; set; }
+    /// <summary>Insertion point, drawing inches.</summary>
+    public double X { get; set; }
+    public double Y { get; set; }
+    /// <summary>Degrees; null means 0, or the host line's angle for an inline item.</summary>
+    public double? Rotation { get; set; }
+    public double Scale { get; set; } = 1.0;
+    public Dictionary<string, string> Props { get; set; } = new();
+    /// <summary>Label (annotation) style name.</summary>
+    public string? Label { get; set; }
+    /// <summary>[x, y] of the label.</summary>
+    public double[]? LabelAt { get; set; }
+    /// <summary>Off-page only: the row of the connector in another drawing to link to.</summary>
+    public int? LinkTo { get; set; }
+
+    void IJsonOnDeserialized.OnDeserialized() => Props ??= new();
+}
+
+/// <summary>One pipe line to add through its points.</summary>
+public sealed class Line : IJsonOnDeserialized
+{
+    public string? Id { get; set; }
+    /// <summary>Line style name.</summary>
+    public string? Style { get; set; }
+    /// <summary>[x, y] vertices, drawing inches.</summary>
+    public List<double[]> Points { get; set; } = new();
+    /// <summary>A new id, an existing tag, or "#handle"; null leaves the end open.</summary>
+    public string? From { get; set; }
+    public string? To { get; set; }
+    /// <summary>Segment properties (e.g. Size, Spec).</summary>
+    public Dictionary<string, string> Props { get; set; } = new();
+    /// <summary>Line group properties (e.g. Service, LineNumber).</summary>
+    public Dictionary<string, string> GroupProps { get; set; } = new();
+    public string? Label { get; set; }
+    public double[]? LabelAt { get; set; }
+
+    void IJsonOnDeserialized.OnDeserialized()
+    {
+        Points ??= new();
+        Props ??= new();
+        GroupProps ??= new();
+    }
 }
