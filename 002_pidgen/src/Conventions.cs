@@ -88,7 +88,7 @@ namespace pidgen
                 var pts = new List<Point3d>();
                 try
                 {
-                    if (obj is Line ln) { pts.Add(ln.StartPoint); pts.Add(ln.EndPoint); }
+                    if (obj is Autodesk.AutoCAD.DatabaseServices.Line ln) { pts.Add(ln.StartPoint); pts.Add(ln.EndPoint); }
                     else if (obj is Polyline pl)
                     {
                         for (int i = 0; i < pl.NumberOfVertices; i++)
@@ -194,7 +194,7 @@ namespace pidgen
                     search = string.IsNullOrWhiteSpace(search) ? "(none: all P&ID styles)" : search,
                     symbolStyles = shown.Where(s => s.Kind == "symbol").Select(s => new { name = s.Name, @class = s.Class }),
                     lineStyles = shown.Where(s => s.Kind == "line").Select(s => new { name = s.Name, @class = s.Class }),
-                    labelStyles = shown.Where(s => s.Kind == "offpage").Select(s => new { name = s.Name, @class = s.Class }),
+                    offPageConnectors = shown.Where(s => s.Kind == "offpage").Select(s => new { name = s.Name, @class = s.Class }),
                     annotations = shown.Where(s => s.Kind == "label").Select(s => s.Name).Distinct(),
                 },
                 portHints = PortHints,

@@ -89,9 +89,8 @@ sealed class Drawer(Database db, DataLinksManager dlm, Log log)
         {
             var obj = tr.GetObject(id, OpenMode.ForRead);
             var objTag = obj is Asset a ? a.TagValue : (obj as LineSegment)?.TagValue;
-            // The trailing ? is trimmed so that a segment's tag compares equal to the plain tag
-            // that was asked for.
-            if (objTag != null && string.Equals(objTag.TrimEnd('?'), tag, StringComparison.OrdinalIgnoreCase))
+            // The trailing ? is trimmed on both sides, as preview compares (Api.Same).
+            if (objTag != null && string.Equals(objTag.TrimEnd('?'), tag.TrimEnd('?'), StringComparison.OrdinalIgnoreCase))
                 found.Add(id);
         }
         tr.Commit();
@@ -223,7 +222,7 @@ sealed class Drawer(Database db, DataLinksManager dlm, Log log)
             // Inserting both at index 1 in reverse order leaves prior, mid, corner, attach for the
             // start. For the end the order is prior, mid, corner, attach, with prior kept at index
             // 0.
-            if (atStart) { pts.Insert(1, corner); pts.Insert(1, mid); }
+            if (atStart) { pts.Insert(1, mid); pts.Insert(1, corner); }
             else { pts.Insert(1, mid); pts.Insert(2, corner); }
         }
         else

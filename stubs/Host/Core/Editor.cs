@@ -50,16 +50,14 @@ namespace Autodesk.AutoCAD.EditorInput
         public void WriteMessage(string message) { HostLoop.Output.Write(message); HostLoop.Output.Flush(); }
         public void WriteMessage(string format, params object[] args) => WriteMessage(string.Format(format, args));
 
-        /// <summary>Prompts, then takes the next typed line; an empty line is the default (None).</summary>
+        /// <summary>Prompts, then takes the next typed line; an empty line (Enter) is OK with an empty string or the default.</summary>
         public PromptResult GetString(PromptStringOptions options)
         {
             WriteMessage(options.Message);
             var line = HostLoop.NextLine();
             if (line == null) return new PromptResult(PromptStatus.Cancel, "");
             if (!options.AllowSpaces) line = line.Split(' ', StringSplitOptions.RemoveEmptyEntries).FirstOrDefault() ?? "";
-            return line.Length == 0 && options.UseDefaultValue
-                ? new PromptResult(PromptStatus.OK, options.DefaultValue)
-                : new PromptResult(line.Length == 0 ? PromptStatus.None : PromptStatus.OK, line);
+            return new PromptResult(PromptStatus.OK, line.Length == 0 && options.UseDefaultValue ? options.DefaultValue : line);
         }
 
         public PromptResult GetString(string message) => GetString(new PromptStringOptions(message));
