@@ -157,6 +157,16 @@ public class McpTests
     }
 
     [Fact]
+    public async Task PingIsAnsweredWhileTheHostsMainThreadIsBusy()
+    {
+        TestHost.Start();
+        using var busy = new ManualResetEventSlim();
+        Autodesk.AutoCAD.ApplicationServices.HostLoop.Post(() => busy.Wait(10000));
+        try { Assert.Equal("pidgen-" + Environment.UserName, (string)Ok(await PlantPipe.Call("ping", new { }, default))["pipe"]); }
+        finally { busy.Set(); }
+    }
+
+    [Fact]
     public void BulkEditPromptCarriesTheEdit()
         => Assert.Contains("Bulk edit in the active P&ID: renumber lines 3001-3005 to 4001-4005.", Prompts.BulkEdit("renumber lines 3001-3005 to 4001-4005"));
 }

@@ -151,8 +151,7 @@ public class PidTests
     [Fact]
     public void OffPageConnectorsLinkAcrossDrawingsAndUnlink()
     {
-        Open("AI-DEMO-002");
-        Ok("open_drawing", new { name = "AI-DEMO-001" });
+        Open(Dwg);   // AI-DEMO-002 stays closed: its connector is read from its file
         var list = Ok("list_offpage_connectors").AsArray();
         Assert.Equal(["AI-DEMO-001.dwg", "AI-DEMO-002.dwg"], list.Select(c => (string)c!["drawing"]!));
         var (mine, other) = ((string)list[0]!["handle"]!, (int)list[1]!["row"]!);

@@ -120,7 +120,17 @@ public class DataLinksManager
     public PpObjectId MakeAcPpObjectId(ObjectId id, int subIndex) => new(DrawingOf(id), id.Handle.Value, subIndex);
 
     /// <summary>The object in the open drawing, or a null id when the drawing is not open or the object is gone.</summary>
-    public ObjectId MakeAcDbObjectId(PpObjectId p) => MakeAcDbObjectId(p, GetDrawing(p.DwgId));
+    /// <summary>An object of a drawing that is not open comes from its file, read into a side database.</summary>
+    public ObjectId MakeAcDbObjectId(PpObjectId p) => MakeAcDbObjectId(p, GetDrawing(p.DwgId) ?? ReadClosed(p.DwgId));
+
+    private Database ReadClosed(int dwgId)
+    {
+        var d = Db.Drawings.FirstOrDefault(x => x.Id == dwgId);
+        if (d == null || !File.Exists(Part.DrawingPath(d))) return null;
+        var db = new Database(false, true);
+        db.ReadDwgFile(Part.DrawingPath(d), FileOpenMode.OpenForReadAndAllShare, true, "");
+        return db;
+    }
 
     public ObjectId MakeAcDbObjectId(PpObjectId p, Database db)
     {
