@@ -2,6 +2,7 @@ using System.Text.Json;
 using System.Text.Json.Nodes;
 using Autodesk.AutoCAD.ApplicationServices;
 using Xunit;
+using static pidgen.Tests.TestHost;
 
 namespace pidgen.Tests;
 
@@ -9,23 +10,6 @@ namespace pidgen.Tests;
 /// its model MODEL-100 (vessel T-101, pump P-101, line P-1001 between them) open.</summary>
 public class ModelTests
 {
-    private static JsonNode Call(string op, object? args = null) =>
-        JsonNode.Parse(HostLoop.Invoke(() => Api.Handle(op, JsonSerializer.Serialize(args ?? new { }))))!;
-
-    private static JsonNode Ok(string op, object? args = null)
-    {
-        var r = Call(op, args);
-        Assert.True((bool)r["ok"]!, r.ToJsonString());
-        return r["result"]!;
-    }
-
-    private static string Error(string op, object? args = null)
-    {
-        var r = Call(op, args);
-        Assert.False((bool)r["ok"]!, r.ToJsonString());
-        return (string)r["error"]!;
-    }
-
     private static void Open()
     {
         TestHost.Start();

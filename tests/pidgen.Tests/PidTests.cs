@@ -2,6 +2,7 @@ using System.Text.Json;
 using System.Text.Json.Nodes;
 using Autodesk.AutoCAD.ApplicationServices;
 using Xunit;
+using static pidgen.Tests.TestHost;
 
 namespace pidgen.Tests;
 
@@ -9,16 +10,6 @@ namespace pidgen.Tests;
 public class PidTests
 {
     private const string Dwg = "AI-DEMO-001.dwg";
-
-    private static JsonNode Call(string op, object? args = null) =>
-        JsonNode.Parse(HostLoop.Invoke(() => Api.Handle(op, JsonSerializer.Serialize(args ?? new { }))))!;
-
-    private static JsonNode Ok(string op, object? args = null)
-    {
-        var r = Call(op, args);
-        Assert.True((bool)r["ok"]!, r.ToJsonString());
-        return r["result"]!;
-    }
 
     private static void Open(string name = "AI-DEMO-001")
     {

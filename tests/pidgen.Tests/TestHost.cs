@@ -42,6 +42,22 @@ public static class TestHost
     public static JsonNode Call(string op, object? args = null) =>
         JsonNode.Parse(HostLoop.Invoke(() => Api.Handle(op, JsonSerializer.Serialize(args ?? new { }))))!;
 
+    /// <summary>The result of an operation that must succeed.</summary>
+    public static JsonNode Ok(string op, object? args = null)
+    {
+        var r = Call(op, args);
+        Assert.True((bool)r["ok"]!, r.ToJsonString());
+        return r["result"]!;
+    }
+
+    /// <summary>The error of an operation that must fail.</summary>
+    public static string Error(string op, object? args = null)
+    {
+        var r = Call(op, args);
+        Assert.False((bool)r["ok"]!, r.ToJsonString());
+        return (string)r["error"]!;
+    }
+
     /// <summary>The checkout's root folder, found from this source file's path.</summary>
     public static string Root { get; } = Path.GetFullPath(Path.Combine(Path.GetDirectoryName(SourcePath())!, "..", ".."));
 

@@ -1,5 +1,6 @@
 using System.Text.Json.Nodes;
 using Xunit;
+using static pidgen.Tests.TestHost;
 
 namespace pidgen.Tests;
 
@@ -7,16 +8,6 @@ namespace pidgen.Tests;
 public class XdbTests
 {
     private const string Drawing = "AI-DEMO-001";   // its instrument PI-101 is in the demo index: WIKA, Area 100
-
-    private static JsonNode Ok(string op, object args = null)
-    {
-        var reply = TestHost.Call(op, args);
-        Assert.True(reply["ok"]!.GetValue<bool>(), reply.ToJsonString());
-        return reply["result"]!;
-    }
-
-    private static string Error(string op, object args) =>
-        TestHost.Call(op, args) is var r && !r["ok"]!.GetValue<bool>() ? r["error"]!.GetValue<string>() : throw new Exception(r.ToJsonString());
 
     private static JsonNode Props(string drawing, string tag)
     {
