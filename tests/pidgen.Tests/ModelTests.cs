@@ -100,6 +100,17 @@ public class ModelTests
     }
 
     [Fact]
+    public void ASizeTheSpecLacksIsReportedByApplyAndAddsNothing()
+    {
+        Open();
+        var count = Parts().Count;
+        var preview = Preview(new { pipes = new[] { new { id = "L9", spec = "AS", size = "8\"", points = new[] { new[] { 0.0, 0, 300 }, [50, 0, 300] } } } });
+        var applied = Ok("apply_changes", new { changeset_id = (string)preview["changesetId"]! });
+        Assert.Contains("8\"", Strings(applied["errors"]).Single());
+        Assert.Equal(count, Parts().Count);
+    }
+
+    [Fact]
     public void ApplyIsRefusedWhenTheModelChangedSincePreview()
     {
         Open();
