@@ -125,8 +125,14 @@ internal sealed class GhostSketch(Database db)
         }, color);
     }
 
-    public void Circle(double cx, double cy, double radius, short color, double width) =>
-        Add(new Circle(new Point3d(cx, cy, 0), Vector3d.ZAxis, radius) { LineWeightWidth = width }, color);
+    /// <summary>A circle as a closed polyline of two half arcs, so it takes a width like the strokes.</summary>
+    public void Circle(double cx, double cy, double radius, short color, double width)
+    {
+        var pl = new Polyline { Closed = true, ConstantWidth = width };
+        pl.AddVertexAt(0, new Point2d(cx - radius, cy), 1, width, width);
+        pl.AddVertexAt(1, new Point2d(cx + radius, cy), 1, width, width);
+        Add(pl, color);
+    }
 
     private void Poly(IList<Point2d> pts, short color, double width, bool closed = false)
     {

@@ -51,9 +51,6 @@ namespace Autodesk.AutoCAD.ApplicationServices
     {
         private readonly Document _doc;
         internal AcadDocument(Document doc) => _doc = doc;
-        public string FullName => _doc.Database.Filename;
-        public string Name => Path.GetFileName(_doc.Name);
-
         public void Save()
         {
             if (string.IsNullOrEmpty(_doc.Database.Filename)) throw new InvalidOperationException("The drawing has no file name yet; use SaveAs.");
@@ -61,7 +58,6 @@ namespace Autodesk.AutoCAD.ApplicationServices
         }
 
         public void SaveAs(string fileName, int saveAsType) => _doc.Database.SaveAs(fileName);
-        public void SaveAs(string fileName) => _doc.Database.SaveAs(fileName);
     }
 
     /// <summary>The COM-style document collection.</summary>
@@ -81,15 +77,12 @@ namespace Autodesk.AutoCAD.ApplicationServices
             var doc = Application.DocumentManager.Add(db);
             return (AcadDocument)doc.GetAcadDocument();
         }
-
-        public int Count => Application.DocumentManager.Count;
     }
 
     /// <summary>The COM-style application object.</summary>
     public class AcadApplication
     {
         public AcadDocuments Documents { get; } = new();
-        public AcadDocument ActiveDocument => (AcadDocument)Application.DocumentManager.MdiActiveDocument!.GetAcadDocument();
     }
 
     public class DocumentCollection : IEnumerable
@@ -118,8 +111,6 @@ namespace Autodesk.AutoCAD.ApplicationServices
             db.ReadDwgFile(fileName, FileOpenMode.OpenForReadAndAllShare, true, "");
             return Add(db);
         }
-
-        public Document Open(string fileName) => Open(fileName, false);
 
         internal Document Add(Database db)
         {

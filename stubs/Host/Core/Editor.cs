@@ -17,8 +17,6 @@ namespace Autodesk.AutoCAD.EditorInput
     {
         public string Message { get; set; } = message;
         public bool AllowSpaces { get; set; }
-        public string DefaultValue { get; set; } = "";
-        public bool UseDefaultValue { get; set; }
     }
 
     public class PromptKeywordOptions(string messageAndKeywords, string globalKeywords)
@@ -48,19 +46,16 @@ namespace Autodesk.AutoCAD.EditorInput
         public bool IsQuiescent => !HostLoop.CommandActive;
 
         public void WriteMessage(string message) { HostLoop.Output.Write(message); HostLoop.Output.Flush(); }
-        public void WriteMessage(string format, params object[] args) => WriteMessage(string.Format(format, args));
 
-        /// <summary>Prompts, then takes the next typed line; an empty line (Enter) is OK with an empty string or the default.</summary>
+        /// <summary>Prompts, then takes the next typed line; an empty line (Enter) is OK with an empty string.</summary>
         public PromptResult GetString(PromptStringOptions options)
         {
             WriteMessage(options.Message);
             var line = HostLoop.NextLine();
             if (line == null) return new PromptResult(PromptStatus.Cancel, "");
             if (!options.AllowSpaces) line = line.Split(' ', StringSplitOptions.RemoveEmptyEntries).FirstOrDefault() ?? "";
-            return new PromptResult(PromptStatus.OK, line.Length == 0 && options.UseDefaultValue ? options.DefaultValue : line);
+            return new PromptResult(PromptStatus.OK, line);
         }
-
-        public PromptResult GetString(string message) => GetString(new PromptStringOptions(message));
 
         /// <summary>Prompts until a keyword (or its unique start) is typed; an empty line is None when allowed.</summary>
         public PromptResult GetKeywords(PromptKeywordOptions options)
@@ -90,6 +85,5 @@ namespace Autodesk.AutoCAD.EditorInput
         }
 
         public void UpdateScreen() { }
-        public void Regen() { }
     }
 }

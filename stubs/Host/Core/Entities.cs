@@ -77,7 +77,6 @@ public class Polyline : Curve
     public void AddVertexAt(int index, Point2d pt, double bulge, double startWidth, double endWidth) =>
         Vertices.Insert(index, new[] { pt.X, pt.Y, bulge });
     public Point3d GetPoint3dAt(int i) => new(Vertices[i][0], Vertices[i][1], Elevation);
-    public Point2d GetPoint2dAt(int i) => new(Vertices[i][0], Vertices[i][1]);
     public double GetBulgeAt(int i) => Vertices[i][2];
     public override double EndParam => Closed ? Vertices.Count : Vertices.Count - 1;
 
