@@ -12,7 +12,7 @@ public class OwnCodeTests
     [InlineData("3/4\"", true, 0.75, "3/4\"")]
     [InlineData("100mm", false, 100.0, "100mm")]
     [InlineData("150", false, 150.0, "150mm")]
-    public void Nd_reads_sizes_as_written_and_shows_them_back(string text, bool imperial, double value, string shown)
+    public void NdReadsSizesAsWrittenAndShowsThemBack(string text, bool imperial, double value, string shown)
     {
         var nd = Nd.Parse(text, imperial);
         Assert.Equal(value, nd.Value, 6);
@@ -25,7 +25,7 @@ public class OwnCodeTests
     [InlineData("1/0\"", true)]
     [InlineData("100mm", true)]
     [InlineData("4\"", false)]
-    public void Nd_refuses_bad_or_foreign_sizes_as_an_api_error(string? text, bool imperial) =>
+    public void NdRefusesBadOrForeignSizesAsAnApiError(string? text, bool imperial) =>
         Assert.Throws<ApiException>(() => Nd.Parse(text!, imperial));
 
     [Theory]
@@ -36,11 +36,11 @@ public class OwnCodeTests
     [InlineData("S2", 0)]
     [InlineData(null, 0)]
     [InlineData("P-101", 0)]
-    public void NozzleIndex_reads_the_nozzle_number_and_nothing_else(string? port, int index) =>
+    public void NozzleIndexReadsTheNozzleNumberAndNothingElse(string? port, int index) =>
         Assert.Equal(index, ModelReader.NozzleIndex(port!));
 
     [Fact]
-    public void The_demo_layout_loads_and_its_lines_end_on_its_own_items()
+    public void TheDemoLayoutLoadsAndItsLinesEndOnItsOwnItems()
     {
         var layout = Layout.Load(Path.Combine(TestHost.Root, "002_pidgen", "layouts", "demo-pid.json"));
         var items = layout.Equipment.Concat(layout.Instruments).Concat(layout.Offpage).Concat(layout.Inline).ToList();
@@ -53,7 +53,7 @@ public class OwnCodeTests
     }
 
     [Fact]
-    public void A_missing_layout_file_is_refused_with_its_path()
+    public void AMissingLayoutFileIsRefusedWithItsPath()
     {
         var path = Path.Combine(Path.GetTempPath(), "no-such-layout.json");
         Assert.Contains(path, Assert.Throws<ApiException>(() => Layout.Load(path)).Message);

@@ -16,7 +16,7 @@ public class XdbTests
     }
 
     [Fact]
-    public void ClassProperties_ListAddAndRefuse()
+    public void ClassPropertiesAreListedAddedAndRefused()
     {
         TestHost.Start();
         var list = Ok("list_class_properties", new { @class = "Instrumentation" });
@@ -34,7 +34,7 @@ public class XdbTests
     }
 
     [Fact]
-    public void XdbStatus_ShowsDatasourceAndReference()
+    public void XdbStatusShowsTheDatasourceAndTheReference()
     {
         TestHost.Start();
         var s = Ok("xdb_status");
@@ -45,7 +45,7 @@ public class XdbTests
     }
 
     [Fact]
-    public void XdbParse_ListsTheDemoFile()
+    public void XdbParseListsTheDemoFile()
     {
         var folder = TestHost.Start();
         var p = Ok("xdb_parse", new { path = Path.Combine(folder, "XDB.edf") });
@@ -55,7 +55,7 @@ public class XdbTests
     }
 
     [Fact]
-    public void XdbWrite_WritesAClosedProjectAndRefusesTheOpenOne()
+    public void XdbWriteWritesAClosedProjectAndRefusesTheOpenOne()
     {
         var closed = TestHost.Start();
         var open = TestHost.Start();   // a second copy: the first one is closed now
@@ -67,7 +67,7 @@ public class XdbTests
     }
 
     [Fact]
-    public void Reload_Drawing_PutsIndexValuesOnInstruments()
+    public void ReloadForADrawingPutsIndexValuesOnItsInstruments()
     {
         TestHost.Start();
         var set = Ok("reload_mapped_properties", new { drawing = Drawing })["sets"]![0]!;
@@ -78,7 +78,7 @@ public class XdbTests
     }
 
     [Fact]
-    public void Reload_Project_FillsTheValues()
+    public void ReloadForTheProjectFillsTheValues()
     {
         TestHost.Start();
         Assert.True(Ok("reload_mapped_properties")["sets"]![0]!["filled"]!.GetValue<bool>());
@@ -86,7 +86,7 @@ public class XdbTests
     }
 
     [Fact]
-    public void Reload_TrimmedKey_GivesADuplicateTagItsValues()
+    public void ReloadGivesADuplicateTagItsValuesThroughTheTrimmedKey()
     {
         TestHost.Start();
         Ok("open_drawing", new { name = "AI-DEMO-002" });
