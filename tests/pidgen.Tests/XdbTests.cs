@@ -81,7 +81,9 @@ public class XdbTests
     public void ReloadForTheProjectFillsTheValues()
     {
         TestHost.Start();
+        Ok("open_drawing", new { name = "AI-DEMO-002" });
         Assert.True(Ok("reload_mapped_properties")["sets"]![0]!["filled"]!.GetValue<bool>());
+        Ok("close_drawing");   // without saving: the filled values were accepted into the project database
         Assert.Equal("Area 200", Props("AI-DEMO-002", "TI-201")["Location"]!.GetValue<string>());
     }
 

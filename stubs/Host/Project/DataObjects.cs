@@ -132,20 +132,27 @@ public class PnPDatabase
 
     // ------------------------------------------------------------------ public members the code calls
 
-    /// <summary>Writes the committed rows, schema and drawings to the part's file. Row changes of a drawing that is open
-    /// with unsaved edits stay with that drawing (they are committed when it is saved).</summary>
+    /// <summary>Commits every row as it is now (also those of drawings open with unsaved edits) and writes the part's file.</summary>
     public void AcceptChanges()
     {
         Sync();
-        Write();
+        Commit(Rows.Keys.Union(_committed.Keys).ToList());
     }
 
-    /// <summary>The same for the given rows (rows of a drawing that is not open were already committed when they changed).</summary>
+    /// <summary>The same for the given rows.</summary>
     public void AcceptChanges(PnPRowIdArray rows)
     {
         Sync();
-        foreach (int id in rows)
-            if (!Rows.ContainsKey(id)) throw new ArgumentException("No row " + id + ".");
+        Commit(rows.Cast<int>().ToList());
+    }
+
+    private void Commit(List<int> ids)
+    {
+        foreach (int id in ids)
+        {
+            if (Rows.TryGetValue(id, out var live)) _committed[id] = live.Clone();
+            else if (!_committed.Remove(id)) throw new ArgumentException("No row " + id + ".");
+        }
         Write();
     }
 
