@@ -5,7 +5,7 @@ using Autodesk.AutoCAD.EditorInput;
 
 namespace Autodesk.AutoCAD.ApplicationServices
 {
-    public enum DocumentLockMode { NotLocked, Write, ProtectedAutoWrite, Read, ExclusiveWrite }
+    public enum DocumentLockMode { Write }
 
     public class DocumentLock : IDisposable
     {

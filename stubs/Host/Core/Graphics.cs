@@ -4,7 +4,7 @@ using Autodesk.AutoCAD.Geometry;
 
 namespace Autodesk.AutoCAD.GraphicsInterface;
 
-public enum TransientDrawingMode { Main, Highlight, DirectShortTerm, DirectTopmost, Contrast }
+public enum TransientDrawingMode { DirectTopmost }
 
 public class TransientManager
 {

@@ -8,7 +8,7 @@ public interface IExtensionApplication
 }
 
 [Flags]
-public enum CommandFlags { Modal = 0, Transparent = 1, UsePickSet = 2, Redraw = 4, Session = 0x200000 }
+public enum CommandFlags { Modal = 0, Session = 1 }
 
 [AttributeUsage(AttributeTargets.Method, AllowMultiple = true)]
 public sealed class CommandMethodAttribute(string globalName, CommandFlags flags = CommandFlags.Modal) : Attribute

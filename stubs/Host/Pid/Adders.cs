@@ -72,7 +72,7 @@ public sealed class LineSegmentAdder(Database db, bool createGroup) : IDisposabl
         var id = db.AddToModelSpace(seg);
         var row = dlm.AddObjectRow(id, style.ClassName);
         if (createGroup)
-            dlm.SetValue(row, LineGroupManager.GroupKey, dlm.AddRow("PipeLineGroup").ToString());
+            dlm.SetValue(row, LineGroupManager.GroupKey, dlm.AddRow("PipeLineGroup", db).ToString());
         if (CreateConnections)
             foreach (var atStart in new[] { true, false })
             {

@@ -42,7 +42,7 @@ public class PipingObjectAdder(DataLinksManager3d dlm3d, Database db) : IDisposa
         var values = part.Props.ToList();
         if (part.NominalDiameter != null) values.Add(new("Size", part.NominalDiameter.ToString()));
         if (!string.IsNullOrEmpty(part.Spec)) values.Add(new("Spec", part.Spec));
-        values.Add(new("PartFamilyLongDesc", part.PropValue("PartSizeLongDesc") as string));
+        if (part.PropValue("PartSizeLongDesc") is string { Length: > 0 } desc) values.Add(new("PartFamilyLongDesc", desc));
         if (LineGroupId > 0) values.Add(new("LineNumberTag", P3d.Tag(dlm, LineGroupId)));
         P3d.Set(dlm, row, values);
         if (LineGroupId > 0) dlm.SetValue(row, "PnPGroupRow", LineGroupId.ToString());

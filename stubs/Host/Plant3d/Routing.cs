@@ -58,8 +58,9 @@ public static class RoutingHelper
             }
             Join(pipeId, pipe.GetPorts(PortType.All).Last(), asset.ObjectId, near);
             Join(asset.ObjectId, far, rest.ObjectId, rest.GetPorts(PortType.All).First());
-            if (oldEnd is { } o) Connections.Link(rest.ObjectId, "S2", o.Part.ObjectId, o.Port);
         }
+        // The far end's connection moves with the end to the new piece.
+        if (oldEnd is { } o) Connections.Link(rest.ObjectId, "S2", o.Part.ObjectId, o.Port);
         return asset.ObjectId;
     }
 }
@@ -97,9 +98,15 @@ public class ElbowPart
             var corner = a.Position - a.Direction * k;
             bool asym = Math.Abs(corner.DistanceTo(a.Position) - corner.DistanceTo(b.Position)) > 1e-6;
             if (asym && !includeAsymmetric) continue;
+            // The bend is tangent to each port's axis: its centre lies square to port a's axis, towards b, at the
+            // radius that gives the leg from the corner, leg = radius * tan(bend / 2).
+            double bend = Math.PI - a.Direction.GetAngleTo(b.Direction);
+            double radius = Math.Tan(bend / 2) < 1e-9 ? 0 : corner.DistanceTo(a.Position) / Math.Tan(bend / 2);
+            var toB = b.Position - a.Position;
+            var side = toB - a.Direction.GetNormal() * toB.DotProduct(a.Direction.GetNormal());
             list.Add(new ElbowPart
             {
-                Angle = 180 - a.Direction.GetAngleTo(b.Direction) * 180 / Math.PI, Radius = corner.DistanceTo(a.Position), Center = corner,
+                Angle = bend * 180 / Math.PI, Radius = radius, Center = a.Position + (side.Length < 1e-12 ? side : side.GetNormal() * radius),
                 OuterDiameter = p.Od, Asymmetric = asym, CanCutback = p.PropValue("CanCutback") as string == "true",
                 StartPort = a, EndPort = b, PartSizeProperties = p,
             });

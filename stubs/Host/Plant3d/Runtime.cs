@@ -6,7 +6,7 @@ namespace Autodesk.ProcessPower.AcPp3dObjectsUtils;
 
 public static class Runtime
 {
-    /// <summary>True for the joint objects between parts (gaskets, bolt sets, welds): parts of those types.</summary>
+    /// <summary>True for the joint objects between parts (the catalogue's gaskets).</summary>
     public static bool IsPnP3dConnector(ObjectId id) =>
-        !id.IsNull && id.Database.Get(id) is Part p && p.PartType is "Gasket" or "BoltSet" or "Weld" or "Connector";
+        !id.IsNull && id.Database.Get(id) is Part p && p.PartType is "Gasket";
 }

@@ -119,8 +119,8 @@ public class DataLinksManager
 
     public PpObjectId MakeAcPpObjectId(ObjectId id, int subIndex) => new(DrawingOf(id), id.Handle.Value, subIndex);
 
-    /// <summary>The object in the open drawing, or a null id when the drawing is not open or the object is gone.</summary>
-    /// <summary>An object of a drawing that is not open comes from its file, read into a side database.</summary>
+    /// <summary>The object in the open drawing; one of a drawing that is not open comes from its file, read into a side
+    /// database; a null id when the object is gone.</summary>
     public ObjectId MakeAcDbObjectId(PpObjectId p) => MakeAcDbObjectId(p, GetDrawing(p.DwgId) ?? ReadClosed(p.DwgId));
 
     private Database ReadClosed(int dwgId)
@@ -211,10 +211,11 @@ public class DataLinksManager
         return r.Id;
     }
 
-    /// <summary>A new row with no object (e.g. a line group); it belongs to the active drawing when that is one of the part's.</summary>
-    internal int AddRow(string className)
+    /// <summary>A new row with no object (e.g. a line group); it belongs to the given drawing (else the active one) when
+    /// that is one of the part's.</summary>
+    internal int AddRow(string className, Database db = null)
     {
-        int dwg = GetDrawingId(Application.DocumentManager.MdiActiveDocument?.Database);
+        int dwg = GetDrawingId(db ?? Application.DocumentManager.MdiActiveDocument?.Database);
         return Db.NewRow(className, Math.Max(dwg, 0)).Id;
     }
 

@@ -44,7 +44,7 @@ public class PnPDatabase
 
     public PnPTables Tables { get; }
     /// <summary>The external-data references of the project (null when the project has no XDB.edf).</summary>
-    public PnPXDbReferenceManager XDbReferenceManager { get; set; }
+    public PnPXDbReferenceManager XDbReferenceManager { get; internal set; }
 
     internal string FilePath { get; }
     internal Dictionary<string, TagFormatDef> TagFormats { get; private set; } = new(StringComparer.OrdinalIgnoreCase);

@@ -118,7 +118,8 @@ public class PlantProject
             var part = Project.New(tp.PartName);
             part.Owner = p;
             part.Engine = link.DatabaseEngine;
-            part.DwgFolder = partFolders.TryGetValue(tp.PartName, out var f) ? Path.GetFullPath(f) : Path.Combine(p.ProjectFolderPath, "Plant 3D Models");
+            part.DwgFolder = Path.GetFullPath(partFolders.TryGetValue(tp.PartName, out var f) ? f
+                : throw new ArgumentException("No drawing folder is given for the part " + tp.PartName + "."));
             Directory.CreateDirectory(part.DwgFolder);
             part.ProjectDescription = tp.ProjectDescription;
             part.ProjectUnitsType = tp.ProjectUnitsType;

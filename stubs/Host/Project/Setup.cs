@@ -20,7 +20,7 @@ namespace Autodesk.ProcessPower.Common
     /// <summary>The project's localized display strings, kept in Project.xml.</summary>
     public class AppStringTableReader
     {
-        public enum StringTableType { TableStringTable, ColumnStringTable, PickListStringTable }
+        public enum StringTableType { TableStringTable }
 
         internal sealed record Entry(StringTableType Type, string Table, string Key, string Value);
 

@@ -10,7 +10,7 @@ public class PnPXDbDatasource(string name)
     // Xdb.cs reads this field by reflection (EnsureOpen, QueryByTrimmedKey).
     private SQLiteConnection m_connection;
 
-    public string Name { get; set; } = name;
+    public string Name { get; } = name;
     /// <summary>OLE-DB style: "Provider=SQLite;Data Source=&lt;file&gt;[;…]"; a relative file is taken from the project folder.</summary>
     public string ConnectionString { get; set; }
     public Collection<PnPXDbConnectionParameter> Parameters { get; } = new();
@@ -47,6 +47,6 @@ public class PnPXDbDatasource(string name)
 
 public class PnPXDbConnectionParameter(string name, string value)
 {
-    public string Name { get; set; } = name;
+    public string Name { get; } = name;
     public string Value { get; set; } = value;
 }

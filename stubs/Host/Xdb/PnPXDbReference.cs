@@ -47,7 +47,7 @@ public enum PnPXDbReferenceStatus
 /// </summary>
 public class PnPXDbReference(string name)
 {
-    public string Name { get; set; } = name;
+    public string Name { get; } = name;
     public PnPXDbReferencingKey Referencing { get; set; }
     public PnPXDbReferencedKey Referenced { get; set; }
     public Collection<PnPXDbColumnMapEntry> ColumnMap { get; } = new();

@@ -167,6 +167,6 @@ public class PnPXDbProjectReferenceCollection : Collection<PnPXDbProjectReferenc
 public class PnPXDbProjectReference(string projectPart)
 {
     public string ProjectPart { get; set; } = projectPart;
-    public string Name { get; set; } = projectPart;
+    public string Name { get; internal set; } = projectPart;
     public PnPXDbReferenceCollection References { get; } = new();
 }
