@@ -11,8 +11,6 @@ namespace pidgen;
 /// </summary>
 internal sealed class GhostSketch(Database db)
 {
-    /// <summary>The drawing the sketch is drawn over.</summary>
-    public Database Db { get; } = db;
     public List<Entity> Entities { get; } = new();
     /// <summary>Union of everything drawn; null while nothing is.</summary>
     public Extents3d? Bounds { get; private set; }

@@ -53,16 +53,11 @@ public sealed class Update
 /// </summary>
 public sealed class Layout : IJsonOnDeserialized
 {
-    /// <summary>
-    /// Reads change sets, stored change sets and layout files: camelCase keys, dictionary keys as written,
-    /// comments and trailing commas allowed in hand-written files.
-    /// </summary>
+    /// <summary>Reads change sets, stored change sets and layout files: camelCase keys, dictionary keys as written.</summary>
     public static JsonSerializerOptions JsonOptions { get; } = new()
     {
         PropertyNameCaseInsensitive = true,
         PropertyNamingPolicy = JsonNamingPolicy.CamelCase,
-        ReadCommentHandling = JsonCommentHandling.Skip,
-        AllowTrailingCommas = true,
     };
 
     /// <summary>Shown by PIDGEN; null falls back to the file name.</summary>
@@ -74,12 +69,7 @@ public sealed class Layout : IJsonOnDeserialized
     /// <summary>Valves and inline instruments; placed after the lines they sit on.</summary>
     public List<Item> Inline { get; set; } = new();
 
-    public static Layout Load(string path)
-    {
-        if (!File.Exists(path)) throw new ApiException("Layout file not found: " + path);
-        return JsonSerializer.Deserialize<Layout>(File.ReadAllText(path), JsonOptions)
-               ?? throw new ApiException("Layout file is empty: " + path);
-    }
+    public static Layout Load(string path) => JsonSerializer.Deserialize<Layout>(File.ReadAllText(path), JsonOptions)!;
 
     void IJsonOnDeserialized.OnDeserialized()
     {

@@ -115,7 +115,7 @@ static class Xdb
         if (!File.Exists(Path.Combine(projectFolder, "Project.xml")))
             throw new ApiException("Not a project folder: " + projectFolder);
         var open = Autodesk.ProcessPower.PlantInstance.PlantApplication.CurrentProject;
-        // Both paths are compared in full form with any trailing backslash trimmed and letter case
+        // Both paths are compared in full form with any trailing slash or backslash trimmed and letter case
         // ignored, so "C:\P\" and "c:\p" count as the same folder.
         if (open != null && string.Equals(Path.GetFullPath(open.ProjectFolderPath).TrimEnd('\\', '/'),
             Path.GetFullPath(projectFolder).TrimEnd('\\', '/'), StringComparison.OrdinalIgnoreCase))

@@ -20,7 +20,7 @@ public static class Lists
         foreach (var l in lines)
             if (Str(l["handle"]) is string h) lineByHandle.TryAdd(h, l);
         List<JsonObject> Hosts(JsonObject o) => Strings(o["lines"]).Where(lineByHandle.ContainsKey).Select(h => lineByHandle[h]).ToList();
-        string LineTags(JsonObject o) => Join(Strings(o["lines"]).Select(h => lineByHandle.TryGetValue(h, out var l) ? Str(l["tag"]) ?? h : h));
+        string LineTags(JsonObject o) => Join(Strings(o["lines"]).Select(h => lineByHandle.TryGetValue(h, out var l) ? Str(l["tag"]) ?? h : h).Distinct());
         IEnumerable<JsonObject> Kind(string kind) => items.Where(i => Str(i["kind"]) == kind);
 
         var equipment = NewSheet("Equipment", Kind("equipment"), ["Tag", "Class", "Style", "Handle", "X", "Y", "Lines"],

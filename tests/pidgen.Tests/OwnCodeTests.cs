@@ -51,11 +51,4 @@ public class OwnCodeTests
         Assert.Equal(ids.Count, ids.Distinct(StringComparer.OrdinalIgnoreCase).Count());
         Assert.All(layout.Lines.SelectMany(l => new[] { l.From, l.To }).Where(e => e != null), e => Assert.Contains(e, ids));
     }
-
-    [Fact]
-    public void AMissingLayoutFileIsRefusedWithItsPath()
-    {
-        var path = Path.Combine(Path.GetTempPath(), "no-such-layout.json");
-        Assert.Contains(path, Assert.Throws<ApiException>(() => Layout.Load(path)).Message);
-    }
 }
