@@ -1,4 +1,3 @@
-using System.Text.Json;
 using System.Text.Json.Nodes;
 using Autodesk.AutoCAD.ApplicationServices;
 using Xunit;
@@ -20,7 +19,6 @@ public class ModelTests
         Ok("preview_model_changes", new { zoom = false, changes = new { drawing = "MODEL-100.dwg", create, update = update ?? [], delete = delete ?? [] } });
 
     private static JsonArray Parts() => Ok("read_model")["parts"]!.AsArray();
-    private static IEnumerable<string> Strings(JsonNode? a) => a!.AsArray().Select(x => (string)x!);
 
     [Fact]
     public void GetModelConventionsListsSpecsPackagesAndTheSpecsParts()

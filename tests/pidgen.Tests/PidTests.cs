@@ -1,4 +1,3 @@
-using System.Text.Json;
 using System.Text.Json.Nodes;
 using Autodesk.AutoCAD.ApplicationServices;
 using Xunit;
@@ -24,7 +23,6 @@ public class PidTests
     private static JsonNode Read() => Ok("read_drawing");
     private static JsonNode? Item(JsonNode read, string tag) => read["items"]!.AsArray().SingleOrDefault(i => (string?)i!["tag"] == tag);
     private static JsonNode Line(JsonNode read, string lineNumber) => read["lines"]!.AsArray().Single(l => (string?)l!["lineNumber"] == lineNumber)!;
-    private static IEnumerable<string> Strings(JsonNode? a) => a!.AsArray().Select(x => (string)x!);
 
     private static object Pump(string id, double x, double y, string number) =>
         new { id, style = "ISA Centrifugal Pump 2", x, y, props = new { Type = "P", Number = number } };

@@ -1,6 +1,5 @@
 using System.Text.Json;
 using System.Text.Json.Nodes;
-using Autodesk.AutoCAD.ApplicationServices;
 using Xunit;
 using static pidgen.Tests.TestHost;
 

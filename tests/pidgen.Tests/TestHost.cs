@@ -58,6 +58,9 @@ public static class TestHost
         return (string)r["error"]!;
     }
 
+    /// <summary>The strings of a JSON array.</summary>
+    public static IEnumerable<string> Strings(JsonNode? a) => a!.AsArray().Select(x => (string)x!);
+
     /// <summary>The checkout's root folder, found from this source file's path.</summary>
     public static string Root { get; } = Path.GetFullPath(Path.Combine(Path.GetDirectoryName(SourcePath())!, "..", ".."));
 
