@@ -19,7 +19,7 @@ public static class Host
         try { Boot(args.FirstOrDefault()); }
         catch (System.Exception ex)
         {
-            Console.Error.WriteLine("plant: " + ex.Message);
+            Console.Error.WriteLine("acad: " + ex.Message);
             return 1;
         }
         HostLoop.Output.Write("\nCommand: ");

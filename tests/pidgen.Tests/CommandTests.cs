@@ -63,4 +63,24 @@ public class CommandTests
         Assert.Contains("pidgen demo", said);
         Assert.Contains("AI-DEMO-001.dwg", said);
     }
+
+    [Fact]
+    public void TheHostProgramRunsAsAcadSoPidInfoCountsNoOtherWindow()
+    {
+        var folder = Path.Combine(Path.GetTempPath(), "pidgen-acad-" + Guid.NewGuid().ToString("N")[..8]);
+        TestHost.Copy(Path.Combine(TestHost.Root, "stubs", "demo"), folder);
+        var start = new System.Diagnostics.ProcessStartInfo(Path.Combine(AppContext.BaseDirectory, "acad"), folder)
+        {
+            RedirectStandardInput = true,
+            RedirectStandardOutput = true,
+        };
+        // Its own temp folder keeps its pipe apart from the in-process host's.
+        start.Environment["TMPDIR"] = Directory.CreateTempSubdirectory().FullName;
+        using var host = System.Diagnostics.Process.Start(start)!;
+        host.StandardInput.WriteLine("PIDINFO");
+        host.StandardInput.WriteLine("QUIT");
+        var said = host.StandardOutput.ReadToEnd();
+        Assert.True(host.WaitForExit(60_000));
+        Assert.Contains("otherPlantWindows: 0", said);
+    }
 }

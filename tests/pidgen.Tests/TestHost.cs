@@ -7,7 +7,7 @@ using Xunit;
 
 namespace pidgen.Tests;
 
-/// <summary>Boots the stand-in host program in this process, the way `plant` starts, on a fresh copy of the demo project.</summary>
+/// <summary>Boots the stand-in host program in this process, the way `acad` starts, on a fresh copy of the demo project.</summary>
 public static class TestHost
 {
     private static Thread? _loop;
@@ -66,7 +66,7 @@ public static class TestHost
 
     private static string SourcePath([System.Runtime.CompilerServices.CallerFilePath] string path = "") => path;
 
-    private static void Copy(string from, string to)
+    public static void Copy(string from, string to)
     {
         Directory.CreateDirectory(to);
         foreach (var f in Directory.GetFiles(from)) File.Copy(f, Path.Combine(to, Path.GetFileName(f)));
