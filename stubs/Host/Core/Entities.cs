@@ -53,20 +53,6 @@ public class Circle : Curve
     public override void TransformBy(Matrix3d m) { Center = Center.TransformBy(m); Normal = Normal.TransformBy(m).GetNormal(); }
 }
 
-public class Arc : Circle
-{
-    public Arc() { }
-    public Arc(Point3d center, double radius, double startAngle, double endAngle) : base(center, Vector3d.ZAxis, radius)
-    {
-        StartAngle = startAngle;
-        EndAngle = endAngle;
-    }
-    public double StartAngle { get; set; }
-    public double EndAngle { get; set; }
-    public override double StartParam => StartAngle;
-    public override double EndParam => EndAngle > StartAngle ? EndAngle : EndAngle + 2 * Math.PI;
-}
-
 public class Polyline : Curve
 {
     [System.Text.Json.Serialization.JsonInclude] internal List<double[]> Vertices { get; set; } = new();   // x, y, bulge
@@ -130,34 +116,10 @@ public enum TextHorizontalMode { TextLeft, TextCenter, TextRight }
 
 public class BlockReference : Entity
 {
-    public BlockReference() { }
-    public BlockReference(Point3d position, ObjectId blockTableRecord) { Position = position; BlockTableRecord = blockTableRecord; }
     public Point3d Position { get; set; }
     public ObjectId BlockTableRecord { get; set; }
     public double Rotation { get; set; }
     public double ScaleFactor { get; set; } = 1;
     public Matrix3d BlockTransform =>
         Matrix3d.Displacement(Position.GetAsVector()) * Matrix3d.Rotation(Rotation, Vector3d.ZAxis, Point3d.Origin) * Matrix3d.Scaling(ScaleFactor, Point3d.Origin);
-
-    public override Extents3d GeometricExtents
-    {
-        get
-        {
-            var e = new Extents3d();
-            var btr = (BlockTableRecord)BlockTableRecord.Database.Get(BlockTableRecord);
-            foreach (ObjectId id in btr)
-            {
-                try
-                {
-                    var x = ((Entity)id.Database.Get(id)).GeometricExtents;
-                    x.TransformBy(BlockTransform);
-                    e.AddExtents(x);
-                }
-                catch (InvalidOperationException) { }
-            }
-            return e.IsSet ? e : throw new InvalidOperationException("The block is empty.");
-        }
-    }
-
-    public override void TransformBy(Matrix3d m) => Position = Position.TransformBy(m);
 }
