@@ -67,9 +67,7 @@ public class CommandTests
     [Fact]
     public void TheHostProgramRunsAsAcadSoPidInfoCountsNoOtherWindow()
     {
-        var folder = Path.Combine(Path.GetTempPath(), "pidgen-acad-" + Guid.NewGuid().ToString("N")[..8]);
-        TestHost.Copy(Path.Combine(TestHost.Root, "stubs", "demo"), folder);
-        var start = new System.Diagnostics.ProcessStartInfo(Path.Combine(AppContext.BaseDirectory, "acad"), folder)
+        var start = new System.Diagnostics.ProcessStartInfo(Path.Combine(AppContext.BaseDirectory, "acad"), TestHost.Demo())
         {
             RedirectStandardInput = true,
             RedirectStandardOutput = true,

@@ -17,8 +17,7 @@ public static class TestHost
     public static string Start()
     {
         foreach (var d in Application.DocumentManager.Cast<Document>().ToList()) d.CloseAndDiscard();
-        var folder = Path.Combine(Path.GetTempPath(), "pidgen-test-" + Guid.NewGuid().ToString("N")[..8]);
-        Copy(Path.Combine(Root, "stubs", "demo"), folder);
+        var folder = Demo();
         HostLoop.Output = Output;
         PlantHost.Host.Boot(folder);
         if (_loop == null)
@@ -26,6 +25,14 @@ public static class TestHost
             _loop = new Thread(() => HostLoop.Run(CancellationToken.None)) { IsBackground = true, Name = "host main" };
             _loop.Start();
         }
+        return folder;
+    }
+
+    /// <summary>A fresh copy of stubs/demo in the temp folder; returns its folder.</summary>
+    public static string Demo()
+    {
+        var folder = Path.Combine(Path.GetTempPath(), "pidgen-test-" + Guid.NewGuid().ToString("N")[..8]);
+        Copy(Path.Combine(Root, "stubs", "demo"), folder);
         return folder;
     }
 
@@ -66,7 +73,7 @@ public static class TestHost
 
     private static string SourcePath([System.Runtime.CompilerServices.CallerFilePath] string path = "") => path;
 
-    public static void Copy(string from, string to)
+    private static void Copy(string from, string to)
     {
         Directory.CreateDirectory(to);
         foreach (var f in Directory.GetFiles(from)) File.Copy(f, Path.Combine(to, Path.GetFileName(f)));
