@@ -647,8 +647,9 @@ internal sealed class Modeler
                 string.IsNullOrEmpty(port.PressureClass) ? null
                     : new() { ["PressureClass"] = port.PressureClass! }, what);
         }
-        catch (ApiException)
+        catch (ApiException ex) when (!string.IsNullOrEmpty(port.PressureClass))
         {
+            Log.Note(ex.Message + " A flange of another pressure class is used.");
             part = SelectPart(spec, "Flange", nd, null, what);
         }
 
@@ -698,11 +699,15 @@ internal sealed class Modeler
         }
         Pipe pipe;
         PartSizeProperties constructorProps;
+        Point3d a, b;
         using (var tr = Db.TransactionManager.StartOpenCloseTransaction())
         {
             pipe = tr.GetObject(host, OpenMode.ForRead) as Pipe
                 ?? throw new ApiException("'on' " + it.On + " is not a pipe.");
             constructorProps = pipe.PartSizeProperties;
+            // The ends are read while the pipe is open.
+            a = pipe.StartPoint;
+            b = pipe.EndPoint;
             tr.Commit();
         }
 
@@ -715,8 +720,6 @@ internal sealed class Modeler
         var p2 = local.Count > 1 ? local[1] : local[0];
 
         // Position: the projection of the requested point onto the pipe axis.
-        var a = pipe.StartPoint;
-        var b = pipe.EndPoint;
         var axis = (b - a).GetNormal();
         double t = (Model.Pt(it.At) - a).DotProduct(axis);
         // The item is clamped onto the run. A point beyond an end lands at that end, and the fit
@@ -745,6 +748,8 @@ internal sealed class Modeler
         asset.Position = position;
 
         ObjectId newPipe;
+        // The break shortens the host and adds a run beyond the item; the pipes before it tell which run is new.
+        var pipesBefore = it.On != null && Runs.ContainsKey(it.On) ? Pipes() : null;
         try
         {
             newPipe = RoutingHelper.BreakPipeWithAsset(host, asset, part, 0, 1, true);
@@ -759,6 +764,8 @@ internal sealed class Modeler
 
         try { asset.Dispose(); } catch { }
         if (newPipe.IsNull) throw new ApiException("Plant 3D did not return the inserted item.");
+        // Later items on the same change-set pipe look for their run among the pieces.
+        if (pipesBefore != null) Runs[it.On!].AddRange(Pipes().Except(pipesBefore));
 
         Register(it.Id, newPipe, part.Type?.ToLowerInvariant() ?? "inline");
         if (it.Pid != null) LinkPid(it.Id, newPipe, it.Pid, 0);
@@ -983,6 +990,16 @@ internal sealed class Modeler
         if (matches.Count > 1)
             throw new ApiException($"Tag '{key}' matches {matches.Count} parts ({string.Join(", ", matches.Select(h => "#" + h.Handle))}). Use a #handle instead.");
         return matches.Count == 1 ? matches[0] : ObjectId.Null;
+    }
+
+    /// <summary>The pipes in model space.</summary>
+    private HashSet<ObjectId> Pipes()
+    {
+        using var tr = Db.TransactionManager.StartOpenCloseTransaction();
+        var ms = (BlockTableRecord)tr.GetObject(SymbolUtilityServices.GetBlockModelSpaceId(Db), OpenMode.ForRead);
+        var pipes = ms.Cast<ObjectId>().Where(oid => tr.GetObject(oid, OpenMode.ForRead) is Pipe).ToHashSet();
+        tr.Commit();
+        return pipes;
     }
 
     private List<ObjectId> FindByTag(string tag)

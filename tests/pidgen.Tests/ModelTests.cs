@@ -98,6 +98,20 @@ public class ModelTests
     }
 
     [Fact]
+    public void TwoValvesOnOneNewPipeEachBreakTheRunTheyStandOn()
+    {
+        Open();
+        var preview = Preview(new
+        {
+            pipes = new[] { new { id = "L7", spec = "AS", size = "4\"", points = new[] { new[] { 0.0, 300, 0 }, [100, 300, 0] } } },
+            inline = new[] { new { id = "VA", on = "L7", at = new[] { 30.0, 300, 0 } }, new { id = "VB", on = "L7", at = new[] { 70.0, 300, 0 } } },
+        });
+        var applied = Ok("apply_changes", new { changeset_id = (string)preview["changesetId"]! });
+        Assert.Empty(applied["errors"]!.AsArray());
+        Assert.Equal(3, Parts().Count(p => (string?)p!["kind"] == "pipe" && (double)p["start"]![1]! == 300));
+    }
+
+    [Fact]
     public void ASizeTheSpecLacksIsReportedByApplyAndAddsNothing()
     {
         Open();
