@@ -864,7 +864,9 @@ public static class Api
                     {
                         try
                         {
-                            ext.AddExtents(ent.GeometricExtents);
+                            // The first entity's extents start the box; empty extents would hold the origin.
+                            var e = ent.GeometricExtents;
+                            if (any) ext.AddExtents(e); else ext = e;
                             any = true;
                         }
                         catch { }
@@ -946,7 +948,9 @@ public static class Api
         // With no segments at all this stays at double.MaxValue, which always exceeds the inline
         // tolerance.
         var best = double.MaxValue;
-        foreach (var points in model.Lines.Select(l => l.Points).Concat(newLines.Select(l => l.Points)))
+        // A new line with a missing or short point is already an error of the preview; it is not measured.
+        foreach (var points in model.Lines.Select(l => l.Points)
+                     .Concat(newLines.Where(l => l.Points.All(p => p is { Length: >= 2 })).Select(l => l.Points)))
         {
             for (var i = 0; i + 1 < points.Count; i++)
             {

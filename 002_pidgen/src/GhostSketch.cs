@@ -20,7 +20,8 @@ internal sealed class GhostSketch(Database db)
     public void Grow(Extents3d? e)
     {
         if (e == null) return;
-        var b = Bounds ?? new Extents3d();
+        // The first extents drawn start the bounds; empty extents would hold the origin.
+        var b = Bounds ?? e.Value;
         b.AddExtents(e.Value);
         Bounds = b;
     }

@@ -284,8 +284,8 @@ namespace pidgen
                 if (Convert.ToInt32(Application.GetSystemVariable("TILEMODE")) != 1)
                     Application.SetSystemVariable("TILEMODE", 1);
                 var db = doc.Database;
-                // With no extra box, the empty extents only become meaningful once a part is
-                // added, which "any" tracks.
+                // With no extra box, the first part's extents start the box, which "any" tracks;
+                // empty extents would hold the origin.
                 Extents3d box = extra ?? new Extents3d();
                 bool any = extra.HasValue;
                 using (var tr = db.TransactionManager.StartOpenCloseTransaction())
@@ -296,7 +296,7 @@ namespace pidgen
                         // Only Plant parts count towards the extents; other model-space entities
                         // are ignored.
                         if (!(tr.GetObject(id, OpenMode.ForRead) is Part part)) continue;
-                        try { box.AddExtents(part.GeometricExtents); any = true; } catch { }
+                        try { var e = part.GeometricExtents; if (any) box.AddExtents(e); else box = e; any = true; } catch { }
                     }
                     tr.Commit();
                 }
