@@ -156,7 +156,7 @@ namespace pidgen
                 {
                     errors.Add("inline " + ip.Id + ": 'on' (pipe id or #handle) is required."); target = "?";
                 }
-                else if (newIds.Contains(ip.On))
+                else if (layout.Pipes.Any(p => string.Equals(p.Id, ip.On, StringComparison.OrdinalIgnoreCase)))
                 {
                     target = "new pipe " + ip.On;
                 }

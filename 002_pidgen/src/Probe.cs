@@ -126,14 +126,15 @@ internal static class Probe
             resolved = Autodesk.ProcessPower.ProjectManagerUI.DocumentServerUtils.ResolveMiscTemplatePath(project.DwtTemplateFile, project.DwtTemplateRelativePath),
         };
         var before = Q();
-        // With no path this only reports and never saves. With a path, the template file is
-        // replaced and the project saved. "exists" checks the resolved path after the save, not
-        // the path given.
+        // With no path this only reports and never saves. With a path, the template file (and the
+        // relative path, when given) is replaced and the project saved. "exists" checks the
+        // resolved path after the save, not the path given.
         if (string.IsNullOrEmpty(path)) return new { part, now = before };
         // Refuses a path that is not on disk before anything is written, so a typo never reaches
         // the project.
         if (!System.IO.File.Exists(path)) throw new ApiException($"Template not found: {path}");
         project.DwtTemplateFile = path;
+        if (relative != null) project.DwtTemplateRelativePath = relative;
         project.Save();
         var after = Q();
         return new { part, before, after, exists = System.IO.File.Exists(after.resolved) };
