@@ -42,10 +42,11 @@ public class Commands
     private static void Run(string typeName)
     {
         var ed = AcadApp.DocumentManager.MdiActiveDocument?.Editor;
+        Assembly? asm = null;
 
         try
         {
-            var asm = CoreLoader.Load();
+            asm = CoreLoader.Load();
             var type = asm.GetType("pidgen." + typeName, true);
             // The target type must expose a public static parameterless Run method, since it is
             // invoked with a null instance and no arguments.
@@ -61,6 +62,7 @@ public class Commands
         {
             ed?.WriteMessage($"\npidgen error: {ex}");
         }
+        finally { CoreLoader.Unload(asm); }
     }
 }
 
@@ -73,9 +75,9 @@ internal static class CoreLoader
         // The tick count gives each context a distinct name, so every load gets a fresh context.
         string ctxName = "pidgen.core." + DateTime.Now.Ticks;
 
-        // Non-collectible contexts are never unloaded, so each load keeps another copy of the core
-        // assembly in memory for the rest of the session.
-        var ctx = new AssemblyLoadContext(ctxName, isCollectible: false);
+        // A collectible context is let go (Unload) when its call is done, so the copies of the core
+        // assembly do not pile up over a session.
+        var ctx = new AssemblyLoadContext(ctxName, isCollectible: true);
 
         using var fs = File.OpenRead(Path.Combine(dir, "pidgen.core.dll"));
 
@@ -84,11 +86,18 @@ internal static class CoreLoader
         return ctx.LoadFromStream(fs);
     }
 
+    /// <summary>Starts unloading the context of a finished call; it goes once nothing holds on to it.</summary>
+    public static void Unload(Assembly? asm)
+    {
+        if (asm != null) AssemblyLoadContext.GetLoadContext(asm)?.Unload();
+    }
+
     public static string Handle(string op, string args)
     {
+        Assembly? asm = null;
         try
         {
-            var asm = Load();
+            asm = Load();
             var type = asm.GetType("pidgen.Api", true);
 
             return (string)type!.GetMethod("Handle")!.Invoke(null, new object[] { op, args })!;
@@ -99,5 +108,6 @@ internal static class CoreLoader
             // the reflection wrapper's.
             throw tie.InnerException ?? tie;
         }
+        finally { Unload(asm); }
     }
 }
